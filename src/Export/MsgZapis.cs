@@ -301,7 +301,7 @@ namespace PstProhlizec.Export
         }
 
         private static uint[] crcTabulka;
-        private static uint Crc32(byte[] d)
+        internal static uint Crc32(byte[] d)
         {
             // Fills the table lazily. Two threads may both build it, and each builds the same
             // values.

@@ -71,19 +71,12 @@ namespace PstProhlizec.Pst
         };
 
         /// <summary>
-        /// Otisk hesla, jak ho archiv nese v PidTagPstPassword: CRC-32 (polynom 0xEDB88320) bajtů
-        /// hesla v jednobajtovém kódování, počáteční hodnota 0 a bez závěrečné inverze.
+        /// Otisk hesla, jak ho archiv nese v PidTagPstPassword: CRC-32 bajtů hesla v jednobajtovém
+        /// kódování (stejný výpočet jako hash jmen v MSG).
         /// </summary>
         public static uint OtiskHesla(string heslo)
         {
-            uint crc = 0;
-            foreach (byte b in Encoding.Default.GetBytes(heslo))
-            {
-                crc ^= b;
-                for (int i = 0; i < 8; i++)
-                    crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320u : crc >> 1;
-            }
-            return crc;
+            return Export.MsgZapis.Crc32(Encoding.Default.GetBytes(heslo));
         }
     }
 }

@@ -8,12 +8,8 @@ using static PstProhlizec.Tests.TestovaciPst;
 
 namespace PstProhlizec.Tests
 {
-    public class ArchivTesty : IDisposable
+    public class ArchivTesty : TestySeSlozkou
     {
-        readonly string slozka = Path.Combine(Path.GetTempPath(), "pst-testy-" + Guid.NewGuid().ToString("N"));
-
-        public ArchivTesty() { Directory.CreateDirectory(slozka); }
-        public void Dispose() { Directory.Delete(slozka, true); }
 
         /// <summary>Archiv s Doručenou poštou (zpráva s příjemcem a přílohou), Odeslanou poštou a podsložkou.</summary>
         internal static string Vzorovy(string slozka, int sifrovani, byte[] priloha)

@@ -384,3 +384,15 @@ namespace PstProhlizec.Tests
         }
     }
 }
+
+namespace PstProhlizec.Tests
+{
+    /// <summary>Test s vlastní dočasnou složkou, kterou po sobě smaže.</summary>
+    public abstract class TestySeSlozkou : System.IDisposable
+    {
+        protected readonly string slozka = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "pst-testy-" + System.Guid.NewGuid().ToString("N"));
+
+        protected TestySeSlozkou() { System.IO.Directory.CreateDirectory(slozka); }
+        public void Dispose() { System.IO.Directory.Delete(slozka, true); }
+    }
+}

@@ -11,13 +11,9 @@ using static PstProhlizec.Tests.TestovaciPst;
 
 namespace PstProhlizec.Tests
 {
-    public class UiTesty : IDisposable
+    public class UiTesty : TestySeSlozkou
     {
-        readonly string slozka = Path.Combine(Path.GetTempPath(), "pst-testy-" + Guid.NewGuid().ToString("N"));
         static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
-
-        public UiTesty() { Directory.CreateDirectory(slozka); }
-        public void Dispose() { Directory.Delete(slozka, true); }
 
         /// <summary>Inbox s HTML zprávou (obrázek z internetu, obrázek z přílohy, skript), kalendář a karanténa s textovou zprávou.</summary>
         string Archiv()

@@ -112,11 +112,11 @@ namespace PstProhlizec.Tests
         }
 
         [Fact]
-        public void HlavniOknoOtevreArchivSVybranouDorucenouPostou()
+        public void HlavniOknoOtevreArchivSVybranouDorucenouPostouAHledaVCelemArchivu()
         {
             string cesta = Archiv();
             string[] uzly = null, vybrana = null;
-            int zprav = -1;
+            int zprav = -1, nalezeno = -1;
             Exception chyba = null;
             var vlakno = new Thread(() =>
             {
@@ -124,18 +124,28 @@ namespace PstProhlizec.Tests
                 {
                     using (var okno = new HlavniOkno(cesta))
                     {
-                        var strom = Najdi<TreeView>(okno);
+                        var strom = Najdi<TreeView>(okno).Single();
                         var seznam = Najdi<ListView>(okno).First(l => l.VirtualMode);
+                        var celyArchiv = Najdi<CheckBox>(okno).Single(c => c.Text == "celý archiv");
+                        var hledat = Najdi<TextBox>(celyArchiv.Parent.Parent).Single();
                         var casovac = new System.Windows.Forms.Timer { Interval = 100 };
                         var konec = DateTime.Now.AddSeconds(30);
                         casovac.Tick += delegate
                         {
-                            var t = strom.Single();
                             if (seznam.VirtualListSize == 0 && DateTime.Now < konec) return;
+                            if (uzly == null)
+                            {
+                                uzly = strom.Nodes[0].Nodes.Cast<TreeNode>().Select(n => ((Slozka)n.Tag).Nazev).ToArray();
+                                vybrana = new[] { ((Slozka)strom.SelectedNode.Tag).Nazev };
+                                zprav = seznam.VirtualListSize;
+                                // Hledání bez ohledu na velikost písmen a diakritiku.
+                                celyArchiv.Checked = true;
+                                hledat.Text = "VYLET";
+                                return;
+                            }
+                            if (seznam.Columns[1].Text != "Složka" && DateTime.Now < konec) return;
                             casovac.Stop();
-                            uzly = t.Nodes[0].Nodes.Cast<TreeNode>().Select(n => ((Slozka)n.Tag).Nazev).ToArray();
-                            vybrana = new[] { ((Slozka)t.SelectedNode.Tag).Nazev };
-                            zprav = seznam.VirtualListSize;
+                            nalezeno = seznam.VirtualListSize;
                             okno.Close();
                         };
                         okno.Shown += delegate { casovac.Start(); };
@@ -152,6 +162,7 @@ namespace PstProhlizec.Tests
             Assert.Equal(new[] { "Inbox", "Quarantine", "Archiv 2023", "Kalendář" }, uzly);
             Assert.Equal(new[] { "Inbox" }, vybrana);
             Assert.Equal(2, zprav);
+            Assert.Equal(1, nalezeno);
         }
 
         static System.Collections.Generic.IEnumerable<T> Najdi<T>(Control c) where T : Control

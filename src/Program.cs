@@ -53,7 +53,7 @@ namespace PstProhlizec
                 // desktop, e.g. "PstProhlizec_diag_archiv_20240131_0915.txt".
                 if (vystup == null)
                     vystup = System.IO.Path.Combine(
-                        Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) is string d && d.Length > 0
+                        Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) is string d && System.IO.Directory.Exists(d)
                             ? d : Environment.CurrentDirectory,
                         "PstProhlizec_diag_" + Diag.BezpecnyNazev(System.IO.Path.GetFileNameWithoutExtension(soubor))
                         + "_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".txt");

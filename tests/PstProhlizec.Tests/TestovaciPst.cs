@@ -383,16 +383,13 @@ namespace PstProhlizec.Tests
             return h.Bajty(0x7C, 0x20);
         }
     }
-}
 
-namespace PstProhlizec.Tests
-{
     /// <summary>Test s vlastní dočasnou složkou, kterou po sobě smaže.</summary>
-    public abstract class TestySeSlozkou : System.IDisposable
+    public abstract class TestySeSlozkou : IDisposable
     {
-        protected readonly string slozka = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "pst-testy-" + System.Guid.NewGuid().ToString("N"));
+        protected readonly string slozka = Path.Combine(Path.GetTempPath(), "pst-testy-" + Guid.NewGuid().ToString("N"));
 
-        protected TestySeSlozkou() { System.IO.Directory.CreateDirectory(slozka); }
-        public void Dispose() { System.IO.Directory.Delete(slozka, true); }
+        protected TestySeSlozkou() { Directory.CreateDirectory(slozka); }
+        public void Dispose() { Directory.Delete(slozka, true); }
     }
 }

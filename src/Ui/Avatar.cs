@@ -13,8 +13,8 @@ namespace PstProhlizec.Ui
     {
         private static readonly Color[] Barvy =
         {
-            Color.FromArgb(227, 6, 19), Color.FromArgb(31, 95, 168), Color.FromArgb(106, 154, 79), Color.FromArgb(214, 137, 16),
-            Color.FromArgb(120, 90, 170), Color.FromArgb(40, 140, 150), Color.FromArgb(160, 100, 60), Color.FromArgb(110, 107, 104)
+            Brand.Cervena, Color.FromArgb(31, 95, 168), Color.FromArgb(106, 154, 79), Color.FromArgb(214, 137, 16),
+            Color.FromArgb(120, 90, 170), Color.FromArgb(40, 140, 150), Color.FromArgb(160, 100, 60), Brand.Seda
         };
 
         private string inicialy = "";

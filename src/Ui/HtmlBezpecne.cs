@@ -22,6 +22,7 @@ namespace PstProhlizec.Ui
         private static readonly Regex Atribut = new Regex(@"\s([\w:-]+)(?:\s*=\s*(""[^""]*""|'[^']*'|[^\s>]+))?", Volby);
         private static readonly Regex CssAdresa = new Regex(@"url\(\s*(['""]?)(.*?)\1\s*\)|@import\s+(['""])(.*?)\3", Volby);
         private static readonly Regex Vzdalena = new Regex(@"^\s*(https?:|ftp:|//)", Volby);
+        private static readonly Regex Skript = new Regex(@"^\s*(javascript|vbscript):", Volby);
         private static readonly Regex Odkaz = new Regex(@"\shref\s*=\s*(""[^""]*""|'[^']*'|[^\s>]*)", Volby);
 
         /// <summary>
@@ -60,7 +61,7 @@ namespace PstProhlizec.Ui
                     char uvozovka = hodnota.Length > 0 && (hodnota[0] == '"' || hodnota[0] == '\'') ? hodnota[0] : '"';
                     hodnota = hodnota.Trim('"', '\'');
                     // Obsluha událostí a skriptové adresy neprojdou nikdy.
-                    if (jmeno.StartsWith("on") || Regex.IsMatch(hodnota, @"^\s*(javascript|vbscript):", Volby)) return "";
+                    if (jmeno.StartsWith("on") || Skript.IsMatch(hodnota)) return "";
                     string nova = hodnota;
                     if (jmeno == "style") nova = css(hodnota);
                     else if (jmeno == "src" || jmeno == "background" || (jmeno == "href" && jmenoZnacky == "link")) nova = adresa(hodnota);

@@ -41,7 +41,17 @@ namespace PstProhlizec.Tests
             "5150808952944f4e0a6bbc8d7f6e47464140440111cb033ff7f4e1a98f3c3af9fbf0193082092ec99da08649ee6f4d6dc42d813425871b88aafc06a11238fd4c" +
             "4272641337246a757743ffe6b44b365ce4d8353d45b92cecb7312b290768a30e697b189e2139be281a5b78f523ca2ab0af3efe048ce7e5983295d3f64ae8a6ea" +
             "e9f3d52f7020f21f0567ad5510cecde3273bdabad7c226d4911dd21c2233f8faf15aefcf90b68bb5bdc0bf08971e6ce261e0c6c159abbb58de5fdf60797eb28a";
-        static byte[] r, s, i;
+        static readonly byte[] r = new byte[256], s = new byte[256], i = new byte[256];
+
+        // Tabulky se plní jednou při inicializaci třídy, ne líně, protože testy běží souběžně.
+        static TestovaciPst()
+        {
+            for (int n = 0; n < 512; n++)
+            {
+                byte b = Convert.ToByte(TabulkaRS.Substring(2 * n, 2), 16);
+                if (n < 256) { r[n] = b; i[b] = (byte)n; } else s[n - 256] = b;
+            }
+        }
 
         readonly int sifrovani;
         readonly List<Uzel> uzly = new List<Uzel>();
@@ -205,15 +215,6 @@ namespace PstProhlizec.Tests
 
         void Zakoduj(byte[] d, uint klic)
         {
-            if (r == null)
-            {
-                r = new byte[256]; s = new byte[256]; i = new byte[256];
-                for (int n = 0; n < 512; n++)
-                {
-                    byte b = Convert.ToByte(TabulkaRS.Substring(2 * n, 2), 16);
-                    if (n < 256) { r[n] = b; i[b] = (byte)n; } else s[n - 256] = b;
-                }
-            }
             if (sifrovani == 1)
                 for (int n = 0; n < d.Length; n++) d[n] = r[d[n]];
             else if (sifrovani == 2)

@@ -16,8 +16,9 @@ namespace PstProhlizec.Pst
                                                                  out int cbKey, out int cbEnt)
         {
             byte[] hlavicka = h.Polozka(hidHlavicky);
-            // The header is at least 8 bytes and starts with the type byte 0xB5.
-            if (hlavicka.Length < 8 || hlavicka[0] != 0xB5)
+            // The header is at least 8 bytes, starts with the type byte 0xB5 and gives a record
+            // of at least one byte, or the walk over the records would never advance.
+            if (hlavicka.Length < 8 || hlavicka[0] != 0xB5 || hlavicka[1] + hlavicka[2] == 0)
                 throw new PstException("Poškozená hlavička BTH.");
             cbKey = hlavicka[1];
             cbEnt = hlavicka[2];

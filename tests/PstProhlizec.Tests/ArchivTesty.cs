@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -77,6 +78,18 @@ namespace PstProhlizec.Tests
             // Příloha větší než jeden blok jde přes XBLOCK, každá část má svůj klíč.
             var priloha = Enumerable.Range(0, 20000).Select(n => (byte)(n * 7)).ToArray();
             OverObsah(Vzorovy(slozka, 2, priloha), priloha);
+        }
+
+        [Fact]
+        public void HlavickaBthSNulovouSirkouZaznamuSeOdmitne()
+        {
+            // Halda s hlavičkou BTH (klíč i hodnota široké 0 bajtů) a jednou listovou stránkou.
+            var b = new byte[34];
+            b[0] = 24; b[2] = 0xEC; b[3] = 0xB5; b[4] = 0x20;
+            new byte[] { 0xB5, 0, 0, 0, 0x40 }.CopyTo(b, 12);
+            b[24] = 2; b[28] = 12; b[30] = 20; b[32] = 24;
+            int klic, hodnota;
+            Assert.Throws<PstException>(() => Bth.Zaznamy(new Halda(new List<byte[]> { b }), 0x20, out klic, out hodnota));
         }
 
         [Fact]

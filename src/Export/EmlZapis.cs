@@ -117,7 +117,11 @@ namespace PstProhlizec.Export
                 sb.Append("Content-Type: multipart/related; type=\"multipart/alternative\"; boundary=\"").Append(hranice).Append("\"\r\n\r\n");
                 sb.Append("--").Append(hranice).Append("\r\n").Append(teloTxt);
                 foreach (var p in vlozene)
-                    sb.Append("--").Append(hranice).Append("\r\n").Append(Priloha(p, true, hloubka));
+                {
+                    // Like the attachments below, an inline part that fails to load is dropped.
+                    var vm = Priloha(p, true, hloubka);
+                    if (vm != null) sb.Append("--").Append(hranice).Append("\r\n").Append(vm);
+                }
                 sb.Append("--").Append(hranice).Append("--\r\n");
                 teloTxt = sb.ToString();
             }

@@ -139,9 +139,9 @@ namespace PstProhlizec.Export
             int usekB = 0;
             foreach (char c in radek)
             {
-                int b = Encoding.UTF8.GetByteCount(c.ToString());
+                int b = char.IsHighSurrogate(c) ? 4 : Encoding.UTF8.GetByteCount(c.ToString());
                 // A low surrogate adds no bytes and never breaks the line, so a surrogate pair is
-                // never split; the byte count of the high surrogate stands for the whole pair.
+                // never split; the high surrogate counts the four bytes of the whole pair.
                 if (char.IsLowSurrogate(c)) b = 0;
                 // A continuation line begins with a space, which counts as one byte, so after the
                 // first break the limit drops to 74.

@@ -59,6 +59,7 @@ namespace PstProhlizec.Ui {
 		private int? zobrazenyKlic;
 		private TreeNode menuUzel;
 		private FlowLayoutPanel prepinacKalendare;
+		private readonly ToolTip tipCesty = new ToolTip();
 
 		public HlavniOkno(string soubor) {
 			Text = "PST Prohlížeč v" + Program.Verze;
@@ -262,7 +263,7 @@ namespace PstProhlizec.Ui {
 			Text = archiv.Nazev + " – PST Prohlížeč v" + Program.Verze;
 			var heslo = archiv.MaHeslo ? "  ·  heslo ověřeno" : "";
 			lArchiv.Text = KratkaCesta(cesta, 80) + "  ·  " + Soubory.Velikost(pst.Velikost) + "  ·  " + (pst.Unicode ? "Outlook 2003 a novější" : "starý formát Outlook 97–2002") + heslo + "  ·  jen pro čtení";
-			new ToolTip().SetToolTip(lArchiv, cesta);
+			tipCesty.SetToolTip(lArchiv, cesta);
 			bInfo.Visible = true;
 			NaplnStrom();
 			lStav.Text = "Archiv otevřen" + (pst.Varovani.Count > 0 ? " – soubor je částečně poškozený (" + pst.Varovani.Count + " varování), co jde přečíst, je zobrazené" : "");
@@ -476,9 +477,10 @@ namespace PstProhlizec.Ui {
 			nahled.Vycisti("Hledám…");
 			var prubeh = new Progress<string>(delegate(string t) { if (!cts.IsCancellationRequested) lStav.Text = t; });
 			var korenPst = archiv.Koren;
-			// Index 0 counts searched items and index 1 the searched folders that have messages.
-			// The worker writes them and the status line reads them after the await.
-			var pocty = new int[3]; // 0 prohledáno zpráv, 1 složek
+			// Index 0 counts searched items, index 1 the searched folders that have messages and
+			// index 2 the folders whose messages could not be read. The worker writes them and the
+			// status line reads them after the await.
+			var pocty = new int[3]; // 0 prohledáno zpráv, 1 složek, 2 nečitelných složek
 			List<ZpravaRadek> nalezeno = null;
 			try { nalezeno = await System.Threading.Tasks.Task.Run(() => Hledej(korenPst, q, sTextem, cts.Token, prubeh, pocty)); }
 			catch (OperationCanceledException) { return; }
@@ -492,7 +494,8 @@ namespace PstProhlizec.Ui {
 			NastavPocet(zobrazene.Count);
 			nahled.Vycisti(zobrazene.Count == 0 ? "Nic nenalezeno." : "Vyberte položku ze seznamu.");
 			lStav.Text = "Nalezeno " + nalezeno.Count.ToString("N0") + (nalezeno.Count >= MaxVysledku ? " (zobrazeno prvních " + MaxVysledku.ToString("N0") + ")" : "")
-				+ "  ·  prohledáno " + pocty[0].ToString("N0") + " položek v " + pocty[1] + " " + Sklonuj(pocty[1], "složce", "složkách", "složkách");
+				+ "  ·  prohledáno " + pocty[0].ToString("N0") + " položek v " + pocty[1] + " " + Sklonuj(pocty[1], "složce", "složkách", "složkách")
+				+ (pocty[2] > 0 ? "  ·  nečitelných složek: " + pocty[2] : "");
 			if (zobrazene.Count > 0) { seznam.SelectedIndices.Add(0); seznam.EnsureVisible(0); }
 		}
 
@@ -512,10 +515,10 @@ namespace PstProhlizec.Ui {
 				// A folder with no messages is not loaded or counted, but its subfolders have
 				// already been pushed and are still searched.
 				if (s.PocetZprav == 0) continue;
-				pocty[1]++;
 				List<ZpravaRadek> zpravy;
 				try { zpravy = s.NactiZpravy(null); }
-				catch { continue; }
+				catch { pocty[2]++; continue; }
+				pocty[1]++;
 				foreach (var r in zpravy) {
 					stop.ThrowIfCancellationRequested();
 					pocty[0]++;

@@ -387,6 +387,9 @@ namespace PstProhlizec.Ui
                     null, delegate { Vyber(pro); });
             }
 
+            // The menu and its title font are released once the menu has closed and a clicked
+            // item has run.
+            nabidka.Closed += (s, e) => BeginInvoke((Action)(() => { nadpis.Font.Dispose(); nabidka.Dispose(); }));
             nabidka.Show(this, kde);
         }
     }

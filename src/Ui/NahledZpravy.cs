@@ -484,9 +484,11 @@ namespace PstProhlizec.Ui
             bOtevrit.Enabled = bUlozit.Enabled = bUlozitVse.Enabled = !z.Zamcena;
             bUlozitVse.BackColor = z.Zamcena ? SystemColors.Control : Color.FromArgb(204, 228, 247);
             bUlozitVse.UseVisualStyleBackColor = z.Zamcena;
-            // A new Font is made on every call. The bold look matches the highlighted colour set
-            // just above.
+            // A new Font is made on every call and the previous one, also made here or in the
+            // constructor, is released. The bold look matches the highlighted colour set just above.
+            var staryFont = bUlozitVse.Font;
             bUlozitVse.Font = new Font(Font, z.Zamcena ? FontStyle.Regular : FontStyle.Bold);
+            staryFont.Dispose();
 
             long celkem = 0;
             lvPrilohy.BeginUpdate();

@@ -67,7 +67,7 @@ namespace PstProhlizec.Export
                     int minibloku = (int)((p.Velikost + MiniSektor - 1) / MiniSektor);
                     p.Start = (uint)miniFat.Count;
                     for (int i = 0; i < minibloku; i++)
-                        miniFat.Add(i == minibloku - 1 ? 0xFFFFFFFE : (uint)(miniFat.Count + 1));
+                        miniFat.Add(i == minibloku - 1 ? ENDOFCHAIN : (uint)(miniFat.Count + 1));
                     mini.Write(p.Uzel.Data, 0, p.Uzel.Data.Length);
                     int dopln = minibloku * MiniSektor - p.Uzel.Data.Length;
                     if (dopln > 0) mini.Write(new byte[dopln], 0, dopln);

@@ -29,9 +29,9 @@ namespace PstProhlizec.Export
             Hlavicka(h, "From", Adresa(z.OdJmeno, z.OdAdresa));
             // The numbers are recipient types 1 To, 2 Cc, 3 Bcc; the property tag is the fallback
             // display text when no recipient of that type exists.
-            Seznam(h, "To", z, 1, 0x0E04);    // PR_DISPLAY_TO
-            Seznam(h, "Cc", z, 2, 0x0E03);    // PR_DISPLAY_CC
-            Seznam(h, "Bcc", z, 3, 0x0E02);   // PR_DISPLAY_BCC
+            Seznam(h, "To", z, 1, Tag.DisplayTo);
+            Seznam(h, "Cc", z, 2, Tag.DisplayCc);
+            Seznam(h, "Bcc", z, 3, Tag.DisplayBcc);
 
             Hlavicka(h, "Subject", Slova(z.Predmet ?? ""));
             // Sent time is preferred; received time is used only when it is absent, and no Date

@@ -56,7 +56,7 @@ namespace PstProhlizec.Export
                 catch { }
             // záloha: uzly v podstromu typu 5 (příloha)
             foreach (uint id in pc.Podstrom.Keys)
-                if ((id & 0x1F) == 5 && !ridky.Contains(id)) ridky.Add(id);
+                if ((id & 0x1F) == PstFile.NID_TYPE_ATTACHMENT && !ridky.Contains(id)) ridky.Add(id);
             int priloh = 0;
             foreach (uint idRadku in ridky)
             {

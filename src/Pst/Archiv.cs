@@ -55,17 +55,17 @@ namespace PstProhlizec.Pst {
             }
 
             uint nidKoren = 0;
-            NbtEntry nbArchiv = Pst.Uzel(0x21); // uzel vlastností archivu
+            NbtEntry nbArchiv = Pst.Uzel(PstFile.NID_MESSAGE_STORE); // uzel vlastností archivu
             if (nbArchiv != null) {
                 try {
                     var pc = PropertyContext.Nacti(Pst, nbArchiv.BidData, nbArchiv.BidSub);
-                    Nazev = pc.Text(0x3001);
-                    var otisk = pc.Cislo(0x67FF);
+                    Nazev = pc.Text(Tag.DisplayName);
+                    var otisk = pc.Cislo(Tag.PstPassword);
                     // A missing password property counts as 0, meaning unprotected.
                     OtiskHesla = otisk.HasValue ? (uint)otisk.Value : 0;
                     MaHeslo = OtiskHesla != 0;
                     // 0x35E0 – EntryID kořene podstromu složek, NID je v bajtech 20–23.
-                    var zaznamy = pc.Binarni(0x35E0);
+                    var zaznamy = pc.Binarni(Tag.IpmSubtreeEntryId);
                     // Fewer than 24 bytes leaves nidKoren at 0, and the whole tree is shown
                     // instead.
                     if (zaznamy != null && zaznamy.Length >= 24)
@@ -81,7 +81,7 @@ namespace PstProhlizec.Pst {
             catch (Exception ex) { Pst.Varovani.Add("Mapa pojmenovaných vlastností nejde přečíst: " + ex.Message); }
 
             // Celý strom od kořenové složky archivu.
-            KorenVse = NactiStrom(0x122, null, 0);
+            KorenVse = NactiStrom(PstFile.NID_ROOT_FOLDER, null, 0);
             if (KorenVse == null) throw new PstException("V archivu chybí kořenová složka – soubor je vážně poškozený.");
 
             Koren = null;
@@ -113,7 +113,7 @@ namespace PstProhlizec.Pst {
                 foreach (uint dNid in ds) {
                     // Only children whose low five bits are 2 are loaded as folders; other node
                     // kinds are skipped.
-                    if ((dNid & 0x1F) != 2) continue; // jen běžné složky
+                    if ((dNid & 0x1F) != PstFile.NID_TYPE_NORMAL_FOLDER) continue; // jen běžné složky
                     var d = NactiStrom(dNid, s, hloubka + 1);
                     if (d == null) continue;
                     // Prázdné skryté složky se vynechají.

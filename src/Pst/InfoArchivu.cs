@@ -76,7 +76,7 @@ namespace PstProhlizec.Pst
             radek("Heslo v Outlooku", a.MaHeslo ? "ano (jen kontrolní součet, data nešifruje)" : "ne");
 
             // kdy byl archiv vytvořen a naposledy změněn – údaje uložené v samotném PST
-            var infoUzel = pst.Uzel(0x21);
+            var infoUzel = pst.Uzel(PstFile.NID_MESSAGE_STORE);
             DateTime? stvoren = null, zmenen = null;
             if (infoUzel != null)
             {

@@ -37,7 +37,7 @@ namespace PstProhlizec.Pst
 
 		public MapaJmen(PstFile pst)
 		{
-			var uzel = pst.Uzel(97); // NID_NAMEID_MAP
+			var uzel = pst.Uzel(PstFile.NID_NAME_TO_ID_MAP);
 			if (uzel == null) return;
 			var pc = PropertyContext.Nacti(pst, uzel.BidData, uzel.BidSub);
 			// The three streams default to empty, so a store without them gives an empty map
@@ -130,7 +130,7 @@ namespace PstProhlizec.Pst
 			var k = new Kontakt();
 			// Fallback order: display name, named file-as, then the subject; if all are missing it
 			// is built from first name and surname.
-			k.Jmeno = p.Text(0x3001) ?? p.Text(Psetid.Address, 0x8005) ?? Zprava.UpravPredmet(p.Text(0x0037)) ?? "";
+			k.Jmeno = p.Text(Tag.DisplayName) ?? p.Text(Psetid.Address, 0x8005) ?? Zprava.UpravPredmet(p.Text(Tag.Subject)) ?? "";
 			if (string.IsNullOrEmpty(k.Jmeno)) k.Jmeno = (p.Text(0x3A06) + " " + p.Text(0x3A11)).Trim();
 			k.Krestni = p.Text(0x3A06); k.Prijmeni = p.Text(0x3A11);
 			k.Firma = p.Text(0x3A16);
@@ -163,7 +163,7 @@ namespace PstProhlizec.Pst
 			// it looks like an address.
 			if (k.Emaily.Count == 0)
 			{
-				string a = p.Text(0x3003);
+				string a = p.Text(Tag.EmailAddress);
 				if (a != null && a.IndexOf('@') > 0) k.Emaily.Add(new KeyValuePair<string, string>("E-mail", a));
 			}
 			// Phones appear in this order; the first becomes PrvniTelefon.

@@ -35,11 +35,11 @@ namespace PstProhlizec.Pst
             try
             {
                 var pc = PropertyContext.Nacti(a.Pst, e.BidData, e.BidSub);
-                Nazev = pc.Text(0x3001);
-                PocetZprav = (int)(pc.Cislo(0x3602) ?? 0);
-                PocetNeprectenych = (int)(pc.Cislo(0x3603) ?? 0);
-                Trida = pc.Text(0x3613);
-                Skryta = pc.Ano(0x10F4);
+                Nazev = pc.Text(Tag.DisplayName);
+                PocetZprav = (int)(pc.Cislo(Tag.ContentCount) ?? 0);
+                PocetNeprectenych = (int)(pc.Cislo(Tag.ContentUnread) ?? 0);
+                Trida = pc.Text(Tag.ContainerClass);
+                Skryta = pc.Ano(Tag.AttrHidden);
             }
             catch (Exception ex) { Chyba = ex.Message; }
             // This runs after the catch, so a folder whose header failed to load still gets a
@@ -151,7 +151,7 @@ namespace PstProhlizec.Pst
                 var zTabulky = new HashSet<uint>();
                 // Same id arithmetic with type 0x0F. The ids read from this table are excluded
                 // from the scan below.
-                NbtEntry kl = pst.Uzel(((Nid & 0xFFFFFFE0u) | 0x0F));
+                NbtEntry kl = pst.Uzel((Nid & 0xFFFFFFE0u) | 0x0F);
                 if (kl != null)
                 {
                     try
@@ -166,7 +166,7 @@ namespace PstProhlizec.Pst
                 {
                     // Only children whose low five bits equal 0x04 are taken as message
                     // candidates.
-                    if ((cn & 0x1F) != 0x04 || zTabulky.Contains(cn)) continue;
+                    if ((cn & 0x1F) != PstFile.NID_TYPE_NORMAL_MESSAGE || zTabulky.Contains(cn)) continue;
                     // A missing node is not checked here, so it ends up in the catch below as an
                     // unreadable message.
                     NbtEntry en = pst.Uzel(cn);
@@ -174,7 +174,7 @@ namespace PstProhlizec.Pst
                     {
                         var pc = PropertyContext.Nacti(pst, en.BidData, en.BidSub);
                         // Systémové položky IPC.* bez příznaků a bez předmětu nejsou zprávy.
-                        if ((pc.Cislo(0x0E07) ?? 0) == 0 && pc.Text(0x0037) == null && (pc.Text(0x001A) ?? "").StartsWith("IPC.", StringComparison.OrdinalIgnoreCase)) continue;
+                        if ((pc.Cislo(Tag.MessageFlags) ?? 0) == 0 && pc.Text(Tag.Subject) == null && (pc.Text(Tag.MessageClass) ?? "").StartsWith("IPC.", StringComparison.OrdinalIgnoreCase)) continue;
                         seznam.Add(ZpravaRadek.ZRadku(this, cn, pc));
                     }
                     catch (Exception ex) { if (chyby != null) chyby.Add("Zprávu 0x" + cn.ToString("X") + " nejde přečíst: " + ex.Message); }
@@ -241,14 +241,14 @@ namespace PstProhlizec.Pst
         /// </summary>
         public static ZpravaRadek ZRadku(Slozka s, uint nid, Vlastnosti v)
         {
-            var z = new ZpravaRadek { Archiv = s.Archiv, Slozka = s, Nid = nid, Predmet = Zprava.UpravPredmet(v.Text(0x0037)) };
-            z.Od = v.Text(0x0042) ?? v.Text(0x0C1A) ?? "";
-            z.Komu = v.Text(0x0E04) ?? "";
-            z.Trida = v.Text(0x001A) ?? "";
+            var z = new ZpravaRadek { Archiv = s.Archiv, Slozka = s, Nid = nid, Predmet = Zprava.UpravPredmet(v.Text(Tag.Subject)) };
+            z.Od = v.Text(Tag.SentRepresentingName) ?? v.Text(Tag.SenderName) ?? "";
+            z.Komu = v.Text(Tag.DisplayTo) ?? "";
+            z.Trida = v.Text(Tag.MessageClass) ?? "";
             // The first date present wins, in the order the candidates are written here.
-            z.Datum = v.Datum(0x0E06) ?? v.Datum(0x0039) ?? v.Datum(0x3008) ?? v.Datum(0x3007);
-            z.Velikost = v.Cislo(0x0E08) ?? 0;
-            long f = v.Cislo(0x0E07) ?? 0;
+            z.Datum = v.Datum(Tag.DeliveryTime) ?? v.Datum(Tag.ClientSubmitTime) ?? v.Datum(0x3008) ?? v.Datum(0x3007);
+            z.Velikost = v.Cislo(Tag.MessageSize) ?? 0;
+            long f = v.Cislo(Tag.MessageFlags) ?? 0;
             // Both flags come from the same bit field. The attachment bit is 0x10 and the read bit
             // is 0x01, and a missing field means neither is set.
             z.MaPrilohy = (f & 0x10) != 0;

@@ -55,18 +55,18 @@ namespace PstProhlizec.Pst
             // default code page.
             if (cp != null) pc.Kodovani8bit = cp;
 
-            Predmet = UpravPredmet(pc.Text(0x0037));
-            OdJmeno = pc.Text(0x0042) ?? pc.Text(0x0C1A) ?? "";
+            Predmet = UpravPredmet(pc.Text(Tag.Subject));
+            OdJmeno = pc.Text(Tag.SentRepresentingName) ?? pc.Text(Tag.SenderName) ?? "";
             // The order of the candidates sets the preference within each pass of Adresa.
-            OdAdresa = Adresa(pc.Text(0x5D02), pc.Text(0x5D01), pc.Text(0x0065), pc.Text(0x0C1F));
-            Trida = pc.Text(0x001A) ?? "";
-            Hlavicky = pc.Text(0x007D);
-            MessageId = pc.Text(0x1035);
-            Odeslano = pc.Datum(0x0039);
-            Doruceno = pc.Datum(0x0E06);
-            Velikost = pc.Cislo(0x0E08) ?? 0;
+            OdAdresa = Adresa(pc.Text(Tag.SentRepresentingSmtp), pc.Text(Tag.SenderSmtp), pc.Text(Tag.SentRepresentingEmail), pc.Text(Tag.SenderEmail));
+            Trida = pc.Text(Tag.MessageClass) ?? "";
+            Hlavicky = pc.Text(Tag.TransportHeaders);
+            MessageId = pc.Text(Tag.InternetMessageId);
+            Odeslano = pc.Datum(Tag.ClientSubmitTime);
+            Doruceno = pc.Datum(Tag.DeliveryTime);
+            Velikost = pc.Cislo(Tag.MessageSize) ?? 0;
             // When the value is missing the default is 1, the same as the field's initial value.
-            Dulezitost = (int)(pc.Cislo(0x0017) ?? 1);
+            Dulezitost = (int)(pc.Cislo(Tag.Importance) ?? 1);
 
             NactiPrijemce();
             NactiPrilohy();
@@ -97,7 +97,7 @@ namespace PstProhlizec.Pst
         /// <summary>Kódová stránka zprávy (internetová, jinak vlastní stránka zprávy).</summary>
         private static System.Text.Encoding KodovaniZpravy(Vlastnosti v)
         {
-            long? cp = v.Cislo(0x3FDE) ?? v.Cislo(0x3FFD);
+            long? cp = v.Cislo(Tag.InternetCpid) ?? v.Cislo(Tag.MessageCodepage);
             // Zero, negative or unknown code pages give null, and the caller then keeps its own
             // default.
             if (cp == null || cp <= 0) return null;
@@ -118,9 +118,9 @@ namespace PstProhlizec.Pst
                     var p = new Prijemce();
                     // Missing types default to 1 (To). Masking keeps only the low four bits, so
                     // any flags stored above them are dropped.
-                    p.Typ = (int)(r.Cislo(0x0C15) ?? 1) & 0x0F;
-                    p.Jmeno = r.Text(0x3001);
-                    p.Adresa = Adresa(r.Text(0x39FE), r.Text(0x3003));
+                    p.Typ = (int)(r.Cislo(Tag.RecipientType) ?? 1) & 0x0F;
+                    p.Jmeno = r.Text(Tag.DisplayName);
+                    p.Adresa = Adresa(r.Text(Tag.SmtpAddress), r.Text(Tag.EmailAddress));
                     Prijemci.Add(p);
                 }
             }
@@ -146,7 +146,7 @@ namespace PstProhlizec.Pst
             }
             // Poduzly příloh, které tabulka neuvádí.
             foreach (uint nid in pc.Podstrom.Keys)
-                if ((nid & 0x1F) == 0x05 && !kandidati.Contains(nid)) kandidati.Add(nid);
+                if ((nid & 0x1F) == PstFile.NID_TYPE_ATTACHMENT && !kandidati.Contains(nid)) kandidati.Add(nid);
 
             int poradi = 0;
             foreach (uint odkaz in kandidati)
@@ -238,9 +238,9 @@ namespace PstProhlizec.Pst
             if (obsahPodpisu) { Prilohy = noveP; for (int i = 0; i < Prilohy.Count; i++) Prilohy[i].Poradi = i + 1; }
         }
 
-        public string Komu { get { return Seznam(1, 0x0E04); } }
-        public string Kopie { get { return Seznam(2, 0x0E03); } }
-        public string SkrytaKopie { get { return Seznam(3, 0x0E02); } }
+        public string Komu { get { return Seznam(1, Tag.DisplayTo); } }
+        public string Kopie { get { return Seznam(2, Tag.DisplayCc); } }
+        public string SkrytaKopie { get { return Seznam(3, Tag.DisplayBcc); } }
 
         private string Seznam(int typ, ushort zalozni)
         {
@@ -268,25 +268,25 @@ namespace PstProhlizec.Pst
             // errors are not added again on later calls.
             if (teloNacteno) return;
             teloNacteno = true;
-            try { text = pc.Text(0x1000); } catch (Exception ex) { Chyby.Add("Text zprávy: " + ex.Message); }
+            try { text = pc.Text(Tag.Body); } catch (Exception ex) { Chyby.Add("Text zprávy: " + ex.Message); }
             try
             {
-                var hh = pc.Hodnota(0x1013);
+                var hh = pc.Hodnota(Tag.Html);
                 if (hh != null)
                 {
                     if (hh.Typ == 0x0102)
                     {
                         // HTML uložené binárně se dekóduje podle kódové stránky zprávy.
-                        byte[] raw = pc.Binarni(0x1013);
+                        byte[] raw = pc.Binarni(Tag.Html);
                         if (raw != null && raw.Length > 0) html = DekodujHtml(raw, KodovaniZpravy(pc));
                     }
-                    else html = pc.Text(0x1013);
+                    else html = pc.Text(Tag.Html);
                 }
             }
             catch (Exception ex) { Chyby.Add("HTML zprávy: " + ex.Message); }
             try
             {
-                byte[] raw = pc.Binarni(0x1009);
+                byte[] raw = pc.Binarni(Tag.RtfCompressed);
                 if (raw != null)
                 {
                     byte[] r = Rtf.Rozbal(raw);
@@ -349,7 +349,7 @@ namespace PstProhlizec.Pst
                 // Raw RTF is reported only when it wraps neither text nor HTML and the message has
                 // no plain text property.
                 if (rtf != null && !Rtf.JeZabalenyText(rtf) && !Rtf.JeZabaleneHtml(rtf)
-                    && string.IsNullOrEmpty(pc.Text(0x1000))) return DruhTela.Rtf;
+                    && string.IsNullOrEmpty(pc.Text(Tag.Body))) return DruhTela.Rtf;
                 if (!string.IsNullOrEmpty(text)) return DruhTela.Text;
                 return DruhTela.Zadne;
             }
@@ -413,15 +413,15 @@ namespace PstProhlizec.Pst
             if (kod != null) pc.Kodovani8bit = kod;
 
             // A missing method counts as 1, a file stored in the message.
-            Metoda = (int)(pc.Cislo(0x3705) ?? 1);
-            Nazev = pc.Text(0x3707);
+            Metoda = (int)(pc.Cislo(Tag.AttachMethod) ?? 1);
+            Nazev = pc.Text(Tag.AttachLongFilename);
             // Name sources are tried in order until one is not empty.
-            if (string.IsNullOrEmpty(Nazev)) Nazev = pc.Text(0x3704);
-            if (string.IsNullOrEmpty(Nazev)) Nazev = pc.Text(0x3001);
-            MimeTyp = pc.Text(0x370E);
-            ContentId = pc.Text(0x3712);
-            Skryta = pc.Ano(0x7FFE);
-            Velikost = pc.Cislo(0x0E20) ?? 0;
+            if (string.IsNullOrEmpty(Nazev)) Nazev = pc.Text(Tag.AttachFilename);
+            if (string.IsNullOrEmpty(Nazev)) Nazev = pc.Text(Tag.DisplayName);
+            MimeTyp = pc.Text(Tag.AttachMimeTag);
+            ContentId = pc.Text(Tag.AttachContentId);
+            Skryta = pc.Ano(Tag.AttachmentHidden);
+            Velikost = pc.Cislo(Tag.AttachSize) ?? 0;
             JeFotoKontaktu = pc.Ano(0x7FFF)
                 || string.Equals(Nazev, "ContactPicture.jpg", StringComparison.OrdinalIgnoreCase);
             if (Metoda == PrilohaAttachMethod.ulozenaZprava)
@@ -447,7 +447,7 @@ namespace PstProhlizec.Pst
             {
                 // Unpacked MIME attachments always count as files.
                 if (vybalenaData != null) return true;
-                var hh = pc.Hodnota(0x3701);
+                var hh = pc.Hodnota(Tag.AttachDataBin);
                 return Metoda != PrilohaAttachMethod.ulozenaZprava && hh != null && hh.Typ == 0x0102;
             }
         }
@@ -455,11 +455,11 @@ namespace PstProhlizec.Pst
         public byte[] Data()
         {
             if (vybalenaData != null) return vybalenaData;
-            var hh = pc.Hodnota(0x3701);
+            var hh = pc.Hodnota(Tag.AttachDataBin);
             if (hh == null) throw new PstException("Příloha nemá data (" + PopisMetody + ").");
             if (hh.Typ != 0x0102) throw new PstException("Příloha není uložená jako soubor (" + PopisMetody + ").");
             // A value that is present but null becomes an empty array, not null.
-            return pc.Data(0x3701) ?? new byte[0];
+            return pc.Data(Tag.AttachDataBin) ?? new byte[0];
         }
 
         public string PopisMetody
@@ -480,7 +480,7 @@ namespace PstProhlizec.Pst
 
         public Zprava VlozenaZprava()
         {
-            var hh = pc.Hodnota(0x3701);
+            var hh = pc.Hodnota(Tag.AttachDataBin);
             if (hh == null || hh.Typ != 0x000D) throw new PstException("Příloha není vložená zpráva.");
             // Hodnota typu objekt: buď přímo NID poduzlu, nebo HNID, pod nímž je NID uložen.
             uint nid;

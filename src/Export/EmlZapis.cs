@@ -44,7 +44,7 @@ namespace PstProhlizec.Export
             // Dulezitost 2 maps to high priority, 0 to low; any other value adds no header.
             if (z.Dulezitost == 2) { Hlavicka(h, "Importance", "high"); Hlavicka(h, "X-Priority", "1"); }
             else if (z.Dulezitost == 0) { Hlavicka(h, "Importance", "low"); Hlavicka(h, "X-Priority", "5"); }
-            Hlavicka(h, "X-Exported-By", "PST Prohlížeč".Replace("í", "i").Replace("ž", "z").Replace("č", "c") + " 0.5.0");
+            Hlavicka(h, "X-Exported-By", Program.Nazev.Replace("í", "i").Replace("ž", "z").Replace("č", "c") + " " + Program.Verze);
 
             var ms = new MemoryStream();
 

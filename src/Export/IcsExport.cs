@@ -70,7 +70,7 @@ namespace PstProhlizec.Export
             string stamp = DateTime.UtcNow.ToString("yyyyMMdd'T'HHmmss'Z'");
             var sb = new StringBuilder();
             sb.Append("BEGIN:VCALENDAR\r\nVERSION:2.0\r\n");
-            sb.Append("PRODID:-//PRIROTO s.r.o.//PST Prohlizec ").Append("0.5.0").Append("//CS\r\n");
+            sb.Append("PRODID:-//PRIROTO s.r.o.//PST Prohlizec ").Append(Program.Verze).Append("//CS\r\n");
             sb.Append("CALSCALE:GREGORIAN\r\n");
             Casovepasmo(sb, mist);
             foreach (var pol in l)

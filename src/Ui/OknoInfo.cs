@@ -59,7 +59,7 @@ namespace PstProhlizec.Ui {
             bKopirovat.Click += (b, c) => {
                 if (radky == null) return;
                 try {
-                    Clipboard.SetText("PST Prohlížeč v0.5.0 – informace o archivu\r\n\r\n" + InfoArchivu.JakoText(radky));
+                    Clipboard.SetText(Program.Nazev + " v" + Program.Verze + " – informace o archivu\r\n\r\n" + InfoArchivu.JakoText(radky));
                     lStav.Text = "Zkopírováno do schránky.";
                 } catch { }
             };

@@ -52,7 +52,7 @@ namespace PstProhlizec.Export
             // ----- miniStream a jeho tok řetězů -----
             var mini = new MemoryStream();
             var miniFat = new List<uint>();          // 0xFFFFFFFE = konec, jinak index dalšího miniblocku
-            var vRadiciSektorech = new List<Polozka>();
+            var vBeznychSektorech = new List<Polozka>();
 
             foreach (var p in polozky)
             {
@@ -73,14 +73,14 @@ namespace PstProhlizec.Export
                     if (dopln > 0) mini.Write(new byte[dopln], 0, dopln);
                 }
                 else
-                    vRadiciSektorech.Add(p);
+                    vBeznychSektorech.Add(p);
             }
 
             var miniData = mini.ToArray();
 
             // ----- kolik sektorů kdo potřebuje -----
-            int sektoruProstory = 0;
-            foreach (var p in vRadiciSektorech) sektoruProstory += Sektoru(p.Velikost);
+            int sektoruProudu = 0;
+            foreach (var p in vBeznychSektorech) sektoruProudu += Sektoru(p.Velikost);
             int sektoruMini = Sektoru(miniData.Length);
             // Each mini FAT entry is 4 bytes, so one sector covers 128 mini sectors.
             int sektoruMiniFat = Sektoru(miniFat.Count * 4L);
@@ -94,14 +94,14 @@ namespace PstProhlizec.Export
             // the next pass.
             while (true)
             {
-                int vsechnyFat = (sektoruProstory + sektoruMini + sektoruMiniFat + sektoruDir + sektoruFat + sektoruDifat + 127) / 128;
+                int vsechnyFat = (sektoruProudu + sektoruMini + sektoruMiniFat + sektoruDir + sektoruFat + sektoruDifat + 127) / 128;
                 // The header holds the first 109 FAT sector numbers; each DIFAT sector holds 127
                 // more plus a link to the next.
                 int vsechnyDifat = vsechnyFat <= 109 ? 0 : (vsechnyFat - 109 + 126) / 127;
                 if (vsechnyFat == sektoruFat && vsechnyDifat == sektoruDifat) break;
                 sektoruFat = vsechnyFat; sektoruDifat = vsechnyDifat;
             }
-            int vsechnySektoru = sektoruProstory + sektoruMini + sektoruMiniFat + sektoruDir + sektoruFat + sektoruDifat;
+            int vsechnySektoru = sektoruProudu + sektoruMini + sektoruMiniFat + sektoruDir + sektoruFat + sektoruDifat;
 
             var fat = new uint[sektoruFat * 128];
             for (int i = 0; i < fat.Length; i++) fat[i] = FREESECT;
@@ -117,7 +117,7 @@ namespace PstProhlizec.Export
                 return z;
             };
 
-            foreach (var p in vRadiciSektorech)
+            foreach (var p in vBeznychSektorech)
                 p.Start = rezervuj(Sektoru(p.Velikost));
 
             // The root entry's start and size describe the mini stream container, not a user
@@ -152,7 +152,7 @@ namespace PstProhlizec.Export
             vystup.Write(h, 0, h.Length);
 
             // ----- data -----
-            foreach (var p in vRadiciSektorech) ZapisZarovnane(vystup, p.Uzel.Data);
+            foreach (var p in vBeznychSektorech) ZapisZarovnane(vystup, p.Uzel.Data);
             ZapisZarovnane(vystup, miniData);
 
             var mfat = new byte[sektoruMiniFat * Sektor];

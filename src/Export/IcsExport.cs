@@ -72,7 +72,7 @@ namespace PstProhlizec.Export
             sb.Append("BEGIN:VCALENDAR\r\nVERSION:2.0\r\n");
             sb.Append("PRODID:-//PRIROTO s.r.o.//PST Prohlizec ").Append(Program.Verze).Append("//CS\r\n");
             sb.Append("CALSCALE:GREGORIAN\r\n");
-            Casovepasmo(sb, mist);
+            CasovePasmo(sb, mist);
             foreach (var pol in l)
             {
                 Schuzka z = pol.S;
@@ -108,8 +108,8 @@ namespace PstProhlizec.Export
                 if (pravidlo != null) sb.Append("RRULE:").Append(pravidlo).Append("\r\n");
                 if (v != null)
                 {
-                    var us = new List<DateTime>(v.Smazane); us.Sort();
-                    foreach (DateTime u in us)
+                    var smazane = new List<DateTime>(v.Smazane); smazane.Sort();
+                    foreach (DateTime u in smazane)
                     {
                         // A deleted date that also has a modified occurrence is a move, not a
                         // cancellation; it gets its own event below, so no EXDATE is written for
@@ -241,7 +241,7 @@ namespace PstProhlizec.Export
         }
 
         // přechody se hledají v letošním roce
-        private static void Casovepasmo(StringBuilder sb, TimeZoneInfo tz)
+        private static void CasovePasmo(StringBuilder sb, TimeZoneInfo tz)
         {
             KontaktyExport.Radek(sb, "BEGIN", "VTIMEZONE");
             KontaktyExport.Radek(sb, "TZID", tz.Id);

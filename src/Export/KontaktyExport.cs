@@ -199,7 +199,7 @@ namespace PstProhlizec.Export
             if (s == null) return "";
             s = s.Replace("\r\n", "\n");
             // apostrof před telefonním číslem zabrání Excelu převést ho na číslo
-            if (s.Length > 0 && (s[0] == '+' || s.StartsWith("00")) && s.Replace(" ", "").TrimStart('+').Length > 0 && IsTelefon(s)) s = "'" + s;
+            if (s.Length > 0 && (s[0] == '+' || s.StartsWith("00")) && s.Replace(" ", "").TrimStart('+').Length > 0 && JeTelefon(s)) s = "'" + s;
             // The field separator is a semicolon, so fields containing a semicolon, a quote, a
             // newline or a leading space are quoted and inner quotes are doubled.
             if (s.IndexOfAny(new char[] { ';', '"', '\n' }) >= 0 || s.StartsWith(" "))
@@ -207,7 +207,7 @@ namespace PstProhlizec.Export
             return s;
         }
 
-        private static bool IsTelefon(string s)
+        private static bool JeTelefon(string s)
         {
             foreach (char c in s)
                 if (!(char.IsDigit(c) || c == '+' || c == ' ' || c == '-' || c == '/' || c == '(' || c == ')')) return false;

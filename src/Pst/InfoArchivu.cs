@@ -106,7 +106,7 @@ namespace PstProhlizec.Pst
             int slozek = 0, poloz = 0;
             var podleDruhu = new Dictionary<DruhObsahu, int>();
             DateTime? nejrannejsi = null, nejpozdejsi = null;
-            var vychozi = new List<ZpravaRadek>(); // odchozí a vlastní položky – kandidáti na údaj o verzi Outlooku
+            var kandidati = new List<ZpravaRadek>(); // odchozí a vlastní položky – kandidáti na údaj o verzi Outlooku
             var zasobnik = new Stack<Slozka>(); zasobnik.Push(a.Koren);
             while (zasobnik.Count > 0)
             {
@@ -144,7 +144,7 @@ namespace PstProhlizec.Pst
                         if (nejrannejsi == null || zr.Datum < nejrannejsi) nejrannejsi = zr.Datum;
                         if (nejpozdejsi == null || zr.Datum > nejpozdejsi) nejpozdejsi = zr.Datum;
                     }
-                    if (odchozi) vychozi.Add(zr);
+                    if (odchozi) kandidati.Add(zr);
                 }
             }
             radek("Složek", slozek.ToString("N0"));
@@ -165,16 +165,16 @@ namespace PstProhlizec.Pst
             MapaJmen jmena = a.Jmena;
             // Zero means the named property is not mapped in this archive, and the loop below then
             // skips the version lookup.
-            ushort numSadaVerze = jmena == null ? (ushort)0 : jmena.Id(Psetid.Common, 0x8554);
-            ushort numSestaveni = jmena == null ? (ushort)0 : jmena.Id(Psetid.Common, 0x8552);
+            ushort idVerze = jmena == null ? (ushort)0 : jmena.Id(Psetid.Common, 0x8554);
+            ushort idSestaveni = jmena == null ? (ushort)0 : jmena.Id(Psetid.Common, 0x8552);
             var verze = new Dictionary<string, int>();
             var posledni = new Dictionary<string, DateTime>(); // naposledy uložená změna
             DateTime? naposledyZmenenaPolozka = null;
-            int prohledano = 0, srVerzi = 0;
+            int prohledano = 0, sVerzi = 0;
             // Sorted newest first, with null dates last, so the 5000 item cap keeps the most
             // recent items.
-            vychozi.Sort(delegate(ZpravaRadek x, ZpravaRadek y) { return Nullable.Compare(y.Datum, x.Datum); });
-            foreach (ZpravaRadek zr in vychozi)
+            kandidati.Sort(delegate(ZpravaRadek x, ZpravaRadek y) { return Nullable.Compare(y.Datum, x.Datum); });
+            foreach (ZpravaRadek zr in kandidati)
             {
                 stop.ThrowIfCancellationRequested();
                 // The cap counts items tried, including ones that fail to read or carry no
@@ -188,25 +188,25 @@ namespace PstProhlizec.Pst
                 {
                     NbtEntry u = pst.Uzel(zr.Nid);
                     var ctx = PropertyContext.Nacti(pst, u.BidData, u.BidSub);
-                    DateTime? ted = ctx.Datum(0x3008); // naposledy uloženo v Outlooku
-                    if (ted != null && (naposledyZmenenaPolozka == null || ted > naposledyZmenenaPolozka))
-                        naposledyZmenenaPolozka = ted;
+                    DateTime? ulozeno = ctx.Datum(0x3008); // naposledy uloženo v Outlooku
+                    if (ulozeno != null && (naposledyZmenenaPolozka == null || ulozeno > naposledyZmenenaPolozka))
+                        naposledyZmenenaPolozka = ulozeno;
                     // The last modification time is still gathered even when no version property
                     // exists in this archive.
-                    if (numSadaVerze == 0) continue;
-                    string sada = ctx.Text(numSadaVerze);
-                    if (string.IsNullOrEmpty(sada)) continue;
-                    long? sestaveni = numSestaveni == 0 ? null : ctx.Cislo(numSestaveni);
+                    if (idVerze == 0) continue;
+                    string verzeKlienta = ctx.Text(idVerze);
+                    if (string.IsNullOrEmpty(verzeKlienta)) continue;
+                    long? sestaveni = idSestaveni == 0 ? null : ctx.Cislo(idSestaveni);
                     // The key includes the build number when present, so the same version with
                     // different builds gives separate rows.
-                    string klic = NazevOutlooku(sada) + "  (" + sada +
+                    string klic = NazevOutlooku(verzeKlienta) + "  (" + verzeKlienta +
                                   (sestaveni != null ? ", sestavení " + sestaveni : "") + ")";
                     int n; verze.TryGetValue(klic, out n);
                     verze[klic] = n + 1;
-                    srVerzi++;
+                    sVerzi++;
                     // Falls back to the list date, then to MinValue, which later hides the
                     // "naposledy" suffix.
-                    DateTime kdy = ted ?? zr.Datum ?? DateTime.MinValue;
+                    DateTime kdy = ulozeno ?? zr.Datum ?? DateTime.MinValue;
                     DateTime dosud;
                     if (!posledni.TryGetValue(klic, out dosud) || kdy > dosud) posledni[klic] = kdy;
                 }
@@ -236,9 +236,9 @@ namespace PstProhlizec.Pst
                                                                  v.Value < 5 ? "položky" : "položek") + kdy);
                 }
             }
-            radek("Prohledáno položek", prohledano.ToString("N0") + " (" + srVerzi.ToString("N0")
-                                        + " s údajem o verzi" + (vychozi.Count > prohledano
-                                        ? ", vzorek z " + vychozi.Count.ToString("N0") : "") + ")");
+            radek("Prohledáno položek", prohledano.ToString("N0") + " (" + sVerzi.ToString("N0")
+                                        + " s údajem o verzi" + (kandidati.Count > prohledano
+                                        ? ", vzorek z " + kandidati.Count.ToString("N0") : "") + ")");
             radek("Poznámka", "PST neukládá verzi Outlooku ani datum exportu. Verze je z položek, "
                 + "které si ji pamatují (kontakty, kalendář, odeslaná pošta…); datum exportu "
                 + "odhadněte podle nejnovější zprávy a poslední změny.");

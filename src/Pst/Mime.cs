@@ -174,7 +174,7 @@ namespace PstProhlizec.Pst {
             // v kódování (name*0*=UTF-8''…) se skládá z jednotlivých kusů. Pokud se nesloží,
             // zůstává v hodnotě i samotná deklarace kódování
             // – příloha by ji pak měla v názvu souboru jako "UTF-8''...".
-            var vicevers = new Dictionary<string, SortedDictionary<int, string>>(StringComparer.OrdinalIgnoreCase);
+            var skladane = new Dictionary<string, SortedDictionary<int, string>>(StringComparer.OrdinalIgnoreCase);
             // Index 0 is the main type; later pieces without "=" or with an empty name are
             // dropped.
             for (int i = 1; i < casti.Count; i++) {
@@ -194,13 +194,13 @@ namespace PstProhlizec.Pst {
                     if (m.Groups[3].Success || !m.Groups[2].Success)
                         val = "\u0001" + val; // kóduje se v %XX podle RFC 2231
                     SortedDictionary<int, string> cs;
-                    if (!vicevers.TryGetValue(bez, out cs)) { cs = new SortedDictionary<int, string>(); vicevers[bez] = cs; }
+                    if (!skladane.TryGetValue(bez, out cs)) { cs = new SortedDictionary<int, string>(); skladane[bez] = cs; }
                     cs[poradi] = val;
                 } else {
                     par[klic] = DekodujSlova(val);
                 }
             }
-            foreach (var kv in vicevers) {
+            foreach (var kv in skladane) {
                 string kodovani = null;
                 var surove = new List<byte>();
                 foreach (var kus in kv.Value) {

@@ -67,11 +67,11 @@ namespace PstProhlizec.Pst
 			// Deleted dates are stored as minutes since 1.1.1601 and cut to the date, so Vyskyty
 			// can match them against plain days.
 			for (int k = 0; k < smazanych; k++) { o.Smazane.Add(ZMinut(BitConverter.ToUInt32(d, i)).Date); i += 4; }
-			uint exc = BitConverter.ToUInt32(d, i); i += 4;
-			if (exc > 100000) return null;
+			uint zmenenych = BitConverter.ToUInt32(d, i); i += 4;
+			if (zmenenych > 100000) return null;
 			// These start dates are skipped; the changed occurrences are read again with full
 			// detail further on.
-			i += 4 * (int)exc;
+			i += 4 * (int)zmenenych;
 			o.PrvniDen = ZMinut(BitConverter.ToUInt32(d, i)).Date; i += 4;
 			o.PosledniDen = ZMinut(BitConverter.ToUInt32(d, i)).Date; i += 4;
 			// Older or shorter blobs end after the range dates; the result then has no start and
@@ -131,7 +131,7 @@ namespace PstProhlizec.Pst
 		/// </summary>
 		public List<Vyskyt> Vyskyty(DateTime od, DateTime @do)
 		{
-			var uz = new List<Vyskyt>();
+			var vysledek = new List<Vyskyt>();
 			// A negative length (end before start) is treated as zero minutes.
 			int minut = Math.Max(0, KonecMinut - ZacatekMinut);
 			DateTime posledni = BezKonce ? DateTime.MaxValue.Date : PosledniDen;
@@ -147,12 +147,12 @@ namespace PstProhlizec.Pst
 				var v = new Vyskyt();
 				v.Zacatek = den.AddMinutes(ZacatekMinut);
 				v.Konec = den.AddMinutes(ZacatekMinut + minut);
-				if (v.Konec > od && v.Zacatek < @do) uz.Add(v);
+				if (v.Konec > od && v.Zacatek < @do) vysledek.Add(v);
 			}
 			// Changed occurrences are added without checking the range of the pattern or the
 			// deleted set.
-			foreach (var v in Zmenene) if (v.Konec > od && v.Zacatek < @do) uz.Add(v);
-			return uz;
+			foreach (var v in Zmenene) if (v.Konec > od && v.Zacatek < @do) vysledek.Add(v);
+			return vysledek;
 		}
 
 		/// <summary>Datum každého dne na který se vzor trefí, seřazeně</summary>

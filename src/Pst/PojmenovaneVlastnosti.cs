@@ -153,11 +153,11 @@ namespace PstProhlizec.Pst
 					if (smtp != null && smtp.IndexOf('@') > 0) a = smtp;
 				}
 				if (a == null) continue;
-				bool jiny = false;
+				bool uzJe = false;
 				// Addresses that differ only in case are kept once; labels count only the ones
 				// added.
-				foreach (var p2 in k.Emaily) if (string.Equals(p2.Value, a, StringComparison.OrdinalIgnoreCase)) jiny = true;
-				if (!jiny) k.Emaily.Add(new KeyValuePair<string, string>(k.Emaily.Count == 0 ? "E-mail" : "E-mail " + (k.Emaily.Count + 1), a));
+				foreach (var p2 in k.Emaily) if (string.Equals(p2.Value, a, StringComparison.OrdinalIgnoreCase)) uzJe = true;
+				if (!uzJe) k.Emaily.Add(new KeyValuePair<string, string>(k.Emaily.Count == 0 ? "E-mail" : "E-mail " + (k.Emaily.Count + 1), a));
 			}
 			// The plain e-mail property is used only when no named e-mail was found, and only if
 			// it looks like an address.

@@ -213,12 +213,12 @@ namespace PstProhlizec.Ui {
             Zaskrtni(cVlozene, "I přílohy přeposlaných zpráv", 130, y, true);
             y += 34;
 
-            var bulletin = Popis("Obrázky vložené do textu (loga v podpisech) se vynechají. Ve složce vznikne i přehled\r\n" +
+            var vysvetleni = Popis("Obrázky vložené do textu (loga v podpisech) se vynechají. Ve složce vznikne i přehled\r\n" +
                                  "prehled-priloh.csv (datum, odesílatel, předmět, příloha) – otevře ho Excel.", 16, y);
-            bulletin.ForeColor = Brand.Seda;
-            bulletin.Width = 528;
-            bulletin.Height = 36;
-            Controls.Add(bulletin);
+            vysvetleni.ForeColor = Brand.Seda;
+            vysvetleni.Width = 528;
+            vysvetleni.Height = 36;
+            Controls.Add(vysvetleni);
 
             var bOk = new Button {
                 Text = "Uložit přílohy",

@@ -222,7 +222,7 @@ namespace PstProhlizec.Ui {
 			// přetažení souboru do okna
 			DragEnter += delegate(object s, DragEventArgs e) { if (e.Data.GetDataPresent(DataFormats.FileDrop)) e.Effect = DragDropEffects.Copy; };
 			// Only the first of several dropped files is opened.
-			DragDrop += delegate(object s, DragEventArgs e) { var soubory2 = e.Data.GetData(DataFormats.FileDrop) as string[]; if (soubory2 != null && soubory2.Length > 0) Otevri(soubory2[0]); };
+			DragDrop += delegate(object s, DragEventArgs e) { var cesty = e.Data.GetData(DataFormats.FileDrop) as string[]; if (cesty != null && cesty.Length > 0) Otevri(cesty[0]); };
 			KeyDown += delegate(object s, KeyEventArgs e) {
 				if (e.Control && e.KeyCode == Keys.F) { hledat.Focus(); hledat.SelectAll(); e.Handled = true; }
 				else if (e.Control && e.KeyCode == Keys.O) { VyberSoubor(); e.Handled = true; }
@@ -354,7 +354,7 @@ namespace PstProhlizec.Ui {
 			// count added to the node text.
 			var text = koren ? archiv.Nazev : (s != null ? s.Nazev : e.Node.Text);
 			var nepr = s != null && !koren && s.PocetNeprectenych > 0;
-			var kreslet = koren || nepr ? tucne : strom.Font;
+			var pismo = koren || nepr ? tucne : strom.Font;
 			var format = TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter;
 			var pocet = "";
 			var barva = Vzhled.Seda;
@@ -366,12 +366,12 @@ namespace PstProhlizec.Ui {
 			}
 			// The count is measured first and its width plus 10 px is kept free. Long names end in
 			// an ellipsis before the count.
-			var sirkaPoctu = pocet.Length > 0 ? TextRenderer.MeasureText(e.Graphics, pocet, kreslet, Size.Empty, TextFormatFlags.NoPadding).Width + 10 : 0;
+			var sirkaPoctu = pocet.Length > 0 ? TextRenderer.MeasureText(e.Graphics, pocet, pismo, Size.Empty, TextFormatFlags.NoPadding).Width + 10 : 0;
 			var oblastTextu = new Rectangle(plocha.X + 5, plocha.Y, Math.Max(10, plocha.Width - 8 - sirkaPoctu), plocha.Height);
-			TextRenderer.DrawText(e.Graphics, text, kreslet, oblastTextu, Vzhled.Text, format);
+			TextRenderer.DrawText(e.Graphics, text, pismo, oblastTextu, Vzhled.Text, format);
 			if (pocet.Length > 0) {
 				var oblast = new Rectangle(plocha.Right - sirkaPoctu - 2, plocha.Y, sirkaPoctu, plocha.Height);
-				TextRenderer.DrawText(e.Graphics, pocet, kreslet, oblast, barva, format | TextFormatFlags.Right);
+				TextRenderer.DrawText(e.Graphics, pocet, pismo, oblast, barva, format | TextFormatFlags.Right);
 			}
 		}
 
@@ -401,8 +401,8 @@ namespace PstProhlizec.Ui {
 			SeradSeznam();
 			Filtruj();
 			nahled.Vycisti(vsechny.Count == 0 ? "Složka je prázdná." : "Vyberte položku ze seznamu.");
-			var rocni = s.Obsah == DruhObsahu.Posta || s.Obsah == DruhObsahu.Denik;
-			lStav.Text = CestaSlozky(s) + "  ·  " + vsechny.Count.ToString("N0") + " " + (rocni ? Sklonuj(vsechny.Count, "zpráva", "zprávy", "zpráv") : Sklonuj(vsechny.Count, "položka", "položky", "položek"))
+			var posta = s.Obsah == DruhObsahu.Posta || s.Obsah == DruhObsahu.Denik;
+			lStav.Text = CestaSlozky(s) + "  ·  " + vsechny.Count.ToString("N0") + " " + (posta ? Sklonuj(vsechny.Count, "zpráva", "zprávy", "zpráv") : Sklonuj(vsechny.Count, "položka", "položky", "položek"))
 				+ (s.JeAntivirova ? "  ·  složka antiviru – přílohy zamčené" : "") + (chyby.Count > 0 ? "  ·  " + chyby[0] : "");
 			if (zobrazene.Count > 0) { seznam.SelectedIndices.Clear(); seznam.SelectedIndices.Add(0); seznam.EnsureVisible(0); }
 			ZobrazKalendar();

@@ -219,33 +219,33 @@ namespace PstProhlizec.Ui
                     for (int c = 0; c < 7; c++)
                     {
                         DateTime d = prvni.AddDays(r * 7 + c);
-                        var bunka2 = new Rectangle((int)(c * bunka), nadpis + (int)(r * radek),
+                        var oblastDne = new Rectangle((int)(c * bunka), nadpis + (int)(r * radek),
                                                    (int)bunka, (int)radek);
 
                         // DateTime.Today has no time part, and grid days are midnights, so plain
                         // equality detects today.
                         if (d == DateTime.Today)
-                            g.FillRectangle(dnesPozadi, bunka2);
+                            g.FillRectangle(dnesPozadi, oblastDne);
                         else if (d.Month != Mesic.Month)
-                            g.FillRectangle(pozadiBrush, bunka2);
+                            g.FillRectangle(pozadiBrush, oblastDne);
 
-                        g.DrawRectangle(carkaPen, bunka2);
+                        g.DrawRectangle(carkaPen, oblastDne);
 
                         // The first of each month shows the month in Roman numerals so month
                         // boundaries inside the grid are visible.
                         string cislo = d.Day == 1 ? d.Day.ToString() + ". " + Rimsky(d.Month) : d.Day.ToString();
                         TextRenderer.DrawText(g, cislo, d == DateTime.Today ? tucne : den,
-                            new Point(bunka2.X + 5, bunka2.Y + 3),
+                            new Point(oblastDne.X + 5, oblastDne.Y + 3),
                             d == DateTime.Today ? Vzhled.Cervena : d.Month == Mesic.Month ? Vzhled.Text : Vzhled.Seda,
                             TextFormatFlags.NoPrefix);
 
                         // Vykreslí se jen akce, které se do buňky vejdou; když se nevejdou všechny,
                         // poslední řádek nahradí odkaz "další N".
                         var akce = NaDen(d);
-                        int y0 = bunka2.Y + 22;
+                        int y0 = oblastDne.Y + 22;
                         // Number of action rows that fit below the day number; zero for very short
                         // cells.
-                        int kolik = Math.Max(0, (bunka2.Bottom - y0 - 2) / radekVyska);
+                        int kolik = Math.Max(0, (oblastDne.Bottom - y0 - 2) / radekVyska);
                         // If not everything fits, one row is given up for the "+ N další" link.
                         // Example: 5 actions and room for 3 shows 2 actions and "+ 3 další".
                         int ukazat = akce.Count > kolik ? Math.Max(0, kolik - 1) : akce.Count;
@@ -253,7 +253,7 @@ namespace PstProhlizec.Ui
                         for (int i = 0; i < ukazat; i++)
                         {
                             UdalostVMesici u = akce[i];
-                            var ur = new Rectangle(bunka2.X + 3, y0, bunka2.Width - 6, radekVyska - 2);
+                            var ur = new Rectangle(oblastDne.X + 3, y0, oblastDne.Width - 6, radekVyska - 2);
 
                             if (u == vybrana)
                                 g.FillRectangle(vyberPozadi, ur);
@@ -278,10 +278,10 @@ namespace PstProhlizec.Ui
 
                         if (akce.Count > ukazat)
                         {
-                            var vice1 = new Rectangle(bunka2.X + 6, y0, bunka2.Width - 9, radekVyska - 2);
-                            TextRenderer.DrawText(g, "+ " + (akce.Count - ukazat).ToString() + " další", pismo, vice1,
+                            var oblastVice = new Rectangle(oblastDne.X + 6, y0, oblastDne.Width - 9, radekVyska - 2);
+                            TextRenderer.DrawText(g, "+ " + (akce.Count - ukazat).ToString() + " další", pismo, oblastVice,
                                 Color.FromArgb(0x1F, 0x5F, 0xA8), TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
-                            vice.Add(new KeyValuePair<Rectangle, DateTime>(vice1, d));
+                            vice.Add(new KeyValuePair<Rectangle, DateTime>(oblastVice, d));
                         }
                     }
                 }

@@ -34,7 +34,7 @@ namespace PstProhlizec.Ui {
         Dock = DockStyle.Top, Height = 34, Padding = new Padding(8, 4, 8, 4),
         BackColor = Color.White,
       };
-      var opaky = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false };
+      var ovladani = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false };
       var bPredchozi = Tlacitko("‹", "Předchozí měsíc (kolečko myši)");
       var bDnes = Tlacitko("Dnes", "Aktuální měsíc");
       var bDalsi = Tlacitko("›", "Další měsíc (kolečko myši)");
@@ -52,13 +52,13 @@ namespace PstProhlizec.Ui {
       }
       bPrvni.Click += (a, e) => { if (prvni != null) NastavMesic(prvni.Value); };
       bPosledni.Click += (a, e) => { if (posledni != null) NastavMesic(posledni.Value); };
-      opaky.Controls.Add(bPrvni);
-      opaky.Controls.Add(bDnes);
-      opaky.Controls.Add(bPosledni);
-      opaky.Controls.Add(bPredchozi);
-      opaky.Controls.Add(bDalsi);
-      opaky.Controls.Add(lMesic);
-      horni.Controls.Add(opaky);
+      ovladani.Controls.Add(bPrvni);
+      ovladani.Controls.Add(bDnes);
+      ovladani.Controls.Add(bPosledni);
+      ovladani.Controls.Add(bPredchozi);
+      ovladani.Controls.Add(bDalsi);
+      ovladani.Controls.Add(lMesic);
+      horni.Controls.Add(ovladani);
 
       mrizka.Dock = DockStyle.Fill;
       // Re-raised with this control as sender, so subscribers never see the inner grid.
@@ -89,7 +89,7 @@ namespace PstProhlizec.Ui {
       prvni = posledni = null;
       // „poslední" = nejnovější schůzka, která se neopakuje. Opakované se mezi
       // kandidáty započítají, jen když žádná jiná není.
-      DateTime? konecVzoru = null;
+      DateTime? posledniOpakovana = null;
       foreach (ZpravaRadek z in polozky) {
         // Items without a start are ignored for both buttons.
         if (z.Zacatek == null) continue;
@@ -99,12 +99,12 @@ namespace PstProhlizec.Ui {
         // become posledni directly.
         if (z.Vzor == null && !z.Opakuje) {
           if (posledni == null || t > posledni) posledni = t;
-        } else if (konecVzoru == null || t > konecVzoru)
-          konecVzoru = t;
+        } else if (posledniOpakovana == null || t > posledniOpakovana)
+          posledniOpakovana = t;
       }
       // Recurring items count only when there is no non-recurring one. A folder holding only
       // recurring series still gets an enabled Poslední button.
-      if (posledni == null) posledni = konecVzoru;
+      if (posledni == null) posledni = posledniOpakovana;
       bPrvni.Enabled = prvni != null;
       bPosledni.Enabled = posledni != null;
       tipy.SetToolTip(bPrvni, prvni == null ? "Kalendář je prázdný"

@@ -153,9 +153,9 @@ namespace PstProhlizec.Ui
         private static string NarozeninyText(DateTime d)
         {
             // Čas v UTC od poledne výš patří k následujícímu dni; rok mimo rozumný rozsah se nevypisuje.
-            DateTime mistni = d.ToUniversalTime();
+            DateTime utc = d.ToUniversalTime();
             // Example: 22:00 UTC on the 4th becomes the 5th; 08:00 UTC stays on the 4th.
-            DateTime den = mistni.Hour >= 12 ? mistni.Date.AddDays(1) : mistni.Date;
+            DateTime den = utc.Hour >= 12 ? utc.Date.AddDays(1) : utc.Date;
             // A year outside 1602–4499 is treated as unknown, and only the day and month are
             // printed.
             return den.Year > 1601 && den.Year < 4500 ? den.ToString("d. M. yyyy") : den.ToString("d. M.");

@@ -5,7 +5,7 @@ using System.Text;
 namespace PstProhlizec.Pst
 {
 	/// <summary>
-	/// Nebo: Recurrence — PidLidAppointmentRecur — vzor opakované schůzky. Opakování u Outlooku není zapsané u každé schůzky,
+	/// Recurrence (PidLidAppointmentRecur) — vzor opakované schůzky. Opakování u Outlooku není zapsané u každé schůzky,
 	/// ale jen jako vlastnost té první; ostatní se dopočítají z ní. Tady jen pro čtení.
 	/// 
 	/// Dvě hlavní skupiny: vzor o pevném počtu minut (denní a týdenní) a vzor podle data (měsíční a roční).

@@ -2,7 +2,7 @@ using System;
 
 namespace PstProhlizec.Pst
 {
-	/// <summary>Nebo: Appointment</summary>
+	/// <summary>Schůzka (Appointment)</summary>
 	public class Schuzka
 	{
 		public DateTime? Zacatek, Konec;

@@ -236,7 +236,7 @@ namespace PstProhlizec.Export
             {
                 // Display names with special characters are quoted, with backslash and quote
                 // escaped.
-                if (frazeAdresy && System.Text.RegularExpressions.Regex.IsMatch(s, @"[()<>\[\]:;@\\,.""]"))
+                if (frazeAdresy && Regex.IsMatch(s, @"[()<>\[\]:;@\\,.""]"))
                     return "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
                 return s;
             }

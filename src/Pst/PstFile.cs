@@ -115,7 +115,7 @@ namespace PstProhlizec.Pst
         {
             // Reads at most 564 bytes, or the whole file if it is shorter; anything under 512
             // bytes is then rejected together with a missing signature.
-            byte[] h = Cti(0, Math.Min((long)564, Velikost) > int.MaxValue ? 564 : (int)Math.Min(Velikost, 564));
+            byte[] h = Cti(0, (int)Math.Min(Velikost, 564));
             if (h.Length < 512 || h[0] != '!' || h[1] != 'B' || h[2] != 'D' || h[3] != 'N')
                 throw new PstException("Nejde o datový soubor Outlooku (chybí podpis !BDN).");
 

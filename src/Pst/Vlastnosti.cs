@@ -48,7 +48,7 @@ namespace PstProhlizec.Pst
         public Hodnota Hodnota(ushort id) { Hodnota v; return hodnoty.TryGetValue(id, out v) ? v : null; }
 
         /// <summary>Vloží hodnotu (nebo ji nahradí).</summary>
-        public void Vloz(ushort id, Pst.Hodnota h) { hodnoty[id] = h; }
+        public void Vloz(ushort id, Hodnota h) { hodnoty[id] = h; }
 
         /// <summary>Surová data vlastnosti, včetně těch uložených v podřízeném uzlu.</summary>
         public byte[] Data(ushort id)

@@ -321,7 +321,7 @@ namespace PstProhlizec.Pst
             if (d.Length >= 3 && d[0] == 0xEF && d[1] == 0xBB && d[2] == 0xBF) return System.Text.Encoding.UTF8;
             // Only the first 4096 bytes are searched for a charset declaration.
             string hlava = System.Text.Encoding.ASCII.GetString(d, 0, Math.Min(d.Length, 4096));
-            var m = System.Text.RegularExpressions.Regex.Match(hlava,
+            var m = Regex.Match(hlava,
                 "charset\\s*=\\s*[\"']?([A-Za-z0-9_\\-:]+)", RegexOptions.IgnoreCase);
             if (m.Success)
             {

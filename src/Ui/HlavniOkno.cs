@@ -393,7 +393,7 @@ namespace PstProhlizec.Ui {
 			lStav.Text = "Načítám složku " + s.Nazev + "…";
 			var chyby = new List<string>();
 			List<ZpravaRadek> nacteno = null;
-			try { var pst2 = s; var chyby2 = chyby; nacteno = await System.Threading.Tasks.Task.Run(() => pst2.NactiZpravy(chyby2)); }
+			try { nacteno = await System.Threading.Tasks.Task.Run(() => s.NactiZpravy(chyby)); }
 			catch (Exception e) { chyby.Add(e.Message); }
 			// A newer folder or search has already taken over the list, so this result is stale.
 			if (moje != poradiSlozky) return;
@@ -562,7 +562,7 @@ namespace PstProhlizec.Ui {
 		private void NastavSloupce(DruhObsahu druh, bool hledani) {
 			// The whole-archive search uses 100 as its own key, so its column set is cached apart
 			// from every real content kind.
-			int klic = hledani ? (int)(DruhObsahu)100 : (int)druh; // 100 = hledání v celém archivu
+			int klic = hledani ? 100 : (int)druh; // 100 = hledání v celém archivu
 			// The columns are rebuilt only when the key changes. This keeps the user's widths and
 			// sort order when moving between folders of the same kind.
 			if (zobrazenyKlic.HasValue && zobrazenyKlic.Value == klic) return; // sloupce se nemění pokaždé
@@ -753,10 +753,9 @@ namespace PstProhlizec.Ui {
 			var moje = ++poradiZpravy;
 			Zprava z = null; Exception chyba = null;
 			try {
-				var r2 = r;
 				// Druh is read on the worker thread so the work behind it is done before the
 				// message reaches the UI thread.
-				z = await System.Threading.Tasks.Task.Run(() => { var zz = r2.Nacti(); var _ = zz.Druh; return zz; });
+				z = await System.Threading.Tasks.Task.Run(() => { var zz = r.Nacti(); var _ = zz.Druh; return zz; });
 			} catch (Exception e) { chyba = e; }
 			if (moje != poradiZpravy) return;
 			if (chyba != null) nahled.Vycisti("Zprávu nejde přečíst: " + chyba.Message);

@@ -193,9 +193,7 @@ namespace PstProhlizec.Ui
 
             float bunka = sirka / 7f;
             float radek = vyska / 6f;
-            using (var carkaPen = new Pen(Color.FromArgb(0xE5, 0xDF, 0xD9)))
-            using (var sedaBrush = new SolidBrush(Vzhled.Seda))
-            using (var cervBrush = new SolidBrush(Vzhled.Text))
+            using (var carkaPen = new Pen(Brand.Linka))
             using (var pozadiBrush = new SolidBrush(Color.FromArgb(0xFB, 0xF9, 0xF7)))
             using (var dnesPozadi = new SolidBrush(Color.FromArgb(0xFD, 0xF0, 0xF0)))
             using (var celodennPozadi = new SolidBrush(Color.FromArgb(0xE6, 0xEF, 0xDC)))

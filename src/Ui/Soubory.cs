@@ -166,14 +166,14 @@ namespace PstProhlizec.Ui {
         }
 
         /// Uloží všechny přílohy do vybrané složky pod jejich názvy. Vložené zprávy se uloží v podobě .msg.
-        public static void UlozVse(IWin32Window okno, System.Collections.Generic.IList<Priloha> prilohy)
+        public static void UlozVse(IWin32Window okno, IList<Priloha> prilohy)
         {
             // One locked attachment cancels the whole bulk save, with the message shown once,
             // before any folder is chosen.
             foreach (Priloha p in prilohy) {
                 if (Zamceno(okno, p)) return;
             }
-            System.Collections.Generic.List<Priloha> ulozitelne = new System.Collections.Generic.List<Priloha>();
+            List<Priloha> ulozitelne = new List<Priloha>();
             foreach (Priloha p in prilohy) if (p.JeSoubor || p.JeZprava) ulozitelne.Add(p);
             if (ulozitelne.Count == 0) {
                 MessageBox.Show(okno, "Zpráva nemá žádné přílohy, které by šly uložit jako soubor.", "PST Prohlížeč");
@@ -346,7 +346,7 @@ namespace PstProhlizec.Ui {
                     // unreadable.
                     if (v >= 32 && pripona.Length > 1) {
                         using (Font fo = new Font("Segoe UI", 7, FontStyle.Bold, GraphicsUnit.Pixel))
-                        using (SolidBrush brush = new SolidBrush(Color.FromArgb(227, 6, 19))) {
+                        using (SolidBrush brush = new SolidBrush(Brand.Cervena)) {
                             string t = pripona.Substring(1).ToUpperInvariant();
                             // At most four letters fit across the icon; ".docx" becomes "DOCX",
                             // ".settingcontent-ms" is cut to "SETT".
@@ -366,7 +366,7 @@ namespace PstProhlizec.Ui {
         {
             Bitmap bm = new Bitmap(16, vyska);
             using (Graphics g = Graphics.FromImage(bm))
-            using (Pen pero = new Pen(Color.FromArgb(110, 107, 104), 1.3f))
+            using (Pen pero = new Pen(Brand.Seda, 1.3f))
             using (System.Drawing.Drawing2D.GraphicsPath p = new System.Drawing.Drawing2D.GraphicsPath()) {
                 g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                 p.AddLine(5f, 12.5f, 5f, 4.5f);
@@ -384,7 +384,7 @@ namespace PstProhlizec.Ui {
 
         // ---------- WinAPI ----------
 
-        static readonly System.Collections.Generic.HashSet<string> Nebezpecne = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase) {
+        static readonly HashSet<string> Nebezpecne = new HashSet<string>(StringComparer.OrdinalIgnoreCase) {
             ".exe", ".com", ".bat", ".cmd", ".ps1", ".psm1", ".vbs", ".vbe", ".js", ".jse",
             ".wsf", ".wsh", ".msi", ".msp", ".mst", ".scr", ".pif", ".hta", ".lnk", ".url",
             ".reg", ".cpl", ".jar", ".dll", ".ocx", ".sys", ".inf",

@@ -84,8 +84,7 @@ namespace PstProhlizec.Ui {
             string html = vys.Html;
             string hlavicka = Hlavicka(z, vys);
 
-            System.Text.RegularExpressions.Match tm =
-                System.Text.RegularExpressions.Regex.Match(html, @"<body\b[^>]*>", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            Match tm = Regex.Match(html, @"<body\b[^>]*>", RegexOptions.IgnoreCase);
             // The header goes right after the body tag so it prints as the first thing on the
             // page; without a body tag it is put before everything.
             if (tm.Success) html = html.Insert(tm.Index + tm.Length, hlavicka);
@@ -103,8 +102,7 @@ namespace PstProhlizec.Ui {
                 ".pst-tisk td{padding:1px 12px 1px 0!important;vertical-align:top!important}" +
                 ".pst-tisk td.p{color:#6E6E6E!important;white-space:nowrap!important}" +
                 "</style>";
-            System.Text.RegularExpressions.Match hm =
-                System.Text.RegularExpressions.Regex.Match(html, @"<head\b[^>]*>", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            Match hm = Regex.Match(html, @"<head\b[^>]*>", RegexOptions.IgnoreCase);
             // Without a head tag the title and styles are not added.
             if (hm.Success) html = html.Insert(hm.Index + hm.Length, navic);
             return html;

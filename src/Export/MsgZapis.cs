@@ -47,18 +47,18 @@ namespace PstProhlizec.Export
                     prijemcu++;
                 }
             // Přílohy (§3.2): __attach_version1.0_#NNNNNNNN
-            List<uint> ridky = new List<uint>();
+            List<uint> idPriloh = new List<uint>();
             SubNode snT;
             // A failure while reading the attachment table is ignored, and the subnode scan below
             // still finds attachments.
             if (pc.Podstrom.TryGetValue(0x671, out snT)) // tabulka příloh
-                try { foreach (RadekTabulky r in TableContext.Nacti(pst, pst.CtiDataBloky(snT.BidData), pst.CtiPodstrom(snT.BidSub))) ridky.Add(r.IdRadku); }
+                try { foreach (RadekTabulky r in TableContext.Nacti(pst, pst.CtiDataBloky(snT.BidData), pst.CtiPodstrom(snT.BidSub))) idPriloh.Add(r.IdRadku); }
                 catch { }
             // záloha: uzly v podstromu typu 5 (příloha)
             foreach (uint id in pc.Podstrom.Keys)
-                if ((id & 0x1F) == PstFile.NID_TYPE_ATTACHMENT && !ridky.Contains(id)) ridky.Add(id);
+                if ((id & 0x1F) == PstFile.NID_TYPE_ATTACHMENT && !idPriloh.Contains(id)) idPriloh.Add(id);
             int priloh = 0;
-            foreach (uint idRadku in ridky)
+            foreach (uint idRadku in idPriloh)
             {
                 SubNode sn;
                 // Table rows without a matching subnode are skipped, and so they take no
@@ -116,8 +116,8 @@ namespace PstProhlizec.Export
 
         private static void ZapisVlastnosti(Vlastnosti v, CfbUzel u, Jmena jm, byte[] hlavicka, int idRadkuPrijemce, int? cisloPrilohy, PstFile pst)
         {
-            MemoryStream pst2 = new MemoryStream();
-            pst2.Write(hlavicka, 0, hlavicka.Length);
+            MemoryStream proudVlastnosti = new MemoryStream();
+            proudVlastnosti.Write(hlavicka, 0, hlavicka.Length);
             List<ushort> id = new List<ushort>(v.Id);
             id.Sort();
 
@@ -142,12 +142,12 @@ namespace PstProhlizec.Export
                 if (pstId == 0x3000) maRowId = true; // PidTagRowid
                 // The tag joins the id and the type, for example id 0x0037 and type 0x001F give
                 // 0x0037001F, which is also the stream name suffix.
-                uint word = ((uint)t << 16) | typ;
+                uint tagTyp = ((uint)t << 16) | typ;
                 byte[] d;
                 try { d = v.Data(pstId); } catch { continue; } // nenačitatelná hodnota -> vynechat
                 if (d == null) continue;
                 byte[] z = new byte[16];
-                BitConverter.GetBytes(word).CopyTo(z, 0);
+                BitConverter.GetBytes(tagTyp).CopyTo(z, 0);
                 BitConverter.GetBytes(6u).CopyTo(z, 4); // atributy pole (readable+writable)
                 if (Pevny(typ))
                 {
@@ -165,26 +165,26 @@ namespace PstProhlizec.Export
                     // The stored size counts the terminator that was stripped. A Unicode string of
                     // 10 bytes plus a 2-byte null is stored as 10 bytes with size 12.
                     BitConverter.GetBytes((uint)(pr.Length + mezera)).CopyTo(z, 8);
-                    u.Proud("__substg1.0_" + word.ToString("X8"), pr);
+                    u.Proud("__substg1.0_" + tagTyp.ToString("X8"), pr);
                 }
-                pst2.Write(z, 0, 16);
+                proudVlastnosti.Write(z, 0, 16);
             }
             // vlastnosti přílohy, které nejsou v obsahu PC
             if (cisloPrilohy != null)
             {
                 Hodnota dat = v.Hodnota(Tag.AttachDataBin);
                 if (dat != null && dat.Typ == 13)
-                    pst2.Write(Pevna(0x3701000Du, 0xFFFFFFFF), 0, 16); // PidTagAttachDataObject jako objekt (jen u vložených zpráv)
+                    proudVlastnosti.Write(Pevna(0x3701000Du, 0xFFFFFFFF), 0, 16); // PidTagAttachDataObject jako objekt (jen u vložených zpráv)
                 if (!v.Ma(0x0E21)) // PidTagAttachNumber
-                    pst2.Write(Pevna(0x0E210003u, (uint)cisloPrilohy), 0, 16);
+                    proudVlastnosti.Write(Pevna(0x0E210003u, (uint)cisloPrilohy), 0, 16);
             }
             // PidTagRowid příjemce, pokud ho řádek tabulky nemá
             if (idRadkuPrijemce >= 0 && !maRowId)
-                pst2.Write(Pevna(0x30000003u, (uint)idRadkuPrijemce), 0, 16);
+                proudVlastnosti.Write(Pevna(0x30000003u, (uint)idRadkuPrijemce), 0, 16);
             // PidTagStoreSupportMask = STORE_UNICODE_OK, jen u hlavní zprávy
             if (hlavicka.Length == 32 && !v.Ma(0x340D))
-                pst2.Write(Pevna(0x340D0003u, 0x00040000u), 0, 16);
-            u.Proud("__properties_version1.0", pst2.ToArray());
+                proudVlastnosti.Write(Pevna(0x340D0003u, 0x00040000u), 0, 16);
+            u.Proud("__properties_version1.0", proudVlastnosti.ToArray());
         }
 
         /// <summary>
@@ -249,7 +249,7 @@ namespace PstProhlizec.Export
         private static void ZapisJmena(CfbUzel koren, Jmena jm)
         {
             // §imsg 2.2.3.1: StreamGuid = 0x00020102, StreamEntry = 0x00030102, StreamString = 0x00040102
-            CfbUzel nid = koren.Uloziste("__nameid_version1.0");
+            CfbUzel ulozisteJmen = koren.Uloziste("__nameid_version1.0");
             MemoryStream guidy = new MemoryStream();
             foreach (Guid g in jm.Guidy)
             {
@@ -293,11 +293,11 @@ namespace PstProhlizec.Export
                 h.Write(BitConverter.GetBytes(hash), 0, 4);
                 h.Write(BitConverter.GetBytes(ident), 0, 4);
             }
-            nid.Proud("__substg1.0_00020102", guidy.ToArray());
-            nid.Proud("__substg1.0_00030102", entry.ToArray());
-            nid.Proud("__substg1.0_00040102", etext.ToArray());
+            ulozisteJmen.Proud("__substg1.0_00020102", guidy.ToArray());
+            ulozisteJmen.Proud("__substg1.0_00030102", entry.ToArray());
+            ulozisteJmen.Proud("__substg1.0_00040102", etext.ToArray());
             foreach (KeyValuePair<int, MemoryStream> kv in hashe)
-                nid.Proud("__substg1.0_" + ((uint)((kv.Key << 16) | 0x0102)).ToString("X8"), kv.Value.ToArray());
+                ulozisteJmen.Proud("__substg1.0_" + ((uint)((kv.Key << 16) | 0x0102)).ToString("X8"), kv.Value.ToArray());
         }
 
         private static uint[] crcTabulka;

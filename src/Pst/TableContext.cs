@@ -45,12 +45,12 @@ namespace PstProhlizec.Pst {
             // Mapa ID řádku → index řádku.
             var radky = new List<KeyValuePair<uint, int>>(); // id → pořadí řádku
             if (hidRow != 0) {
-                int t, kk;
-                foreach (var par in Bth.Zaznamy(h, hidRow, out t, out kk)) {
+                int sirkaKlice, sirkaHodnoty;
+                foreach (var par in Bth.Zaznamy(h, hidRow, out sirkaKlice, out sirkaHodnoty)) {
                     uint id = BitConverter.ToUInt32(par.Key, 0);
                     // The row index value is 4 bytes when the BTH says so, otherwise 2; the key is
                     // always read as a 4-byte row ID.
-                    int poradi = kk >= 4 ? (int)BitConverter.ToUInt32(par.Value, 0)
+                    int poradi = sirkaHodnoty >= 4 ? (int)BitConverter.ToUInt32(par.Value, 0)
                                          : BitConverter.ToUInt16(par.Value, 0);
                     radky.Add(new KeyValuePair<uint, int>(id, poradi));
                 }
@@ -66,19 +66,19 @@ namespace PstProhlizec.Pst {
                 return vysledek;
 
             // Datové bloky řádků.
-            List<byte[]> bloky2;
+            List<byte[]> blokyRadku;
             int poBloku; // počet řádků v jednom bloku (>=1)
             // An HNID whose low five bits are zero points into this heap, so all rows sit in one
             // item and the row position is a plain byte offset; otherwise it is a subnode and rows
             // are packed per data block.
             if ((hnidRows & 0x1F) == 0) {
-                bloky2 = new List<byte[]> { h.Polozka(hnidRows) };
+                blokyRadku = new List<byte[]> { h.Polozka(hnidRows) };
                 poBloku = int.MaxValue;
             } else {
                 SubNode sn;
                 if (!podstrom.TryGetValue(hnidRows, out sn))
                     throw new PstException("Řádky tabulky chybí.");
-                bloky2 = pst.CtiDataBloky(sn.BidData);
+                blokyRadku = pst.CtiDataBloky(sn.BidData);
                 // Rows never span blocks: for example a block limit of 8176 bytes and a 100-byte
                 // row give 81 rows per block, so row 90 is block 1 at offset 900.
                 poBloku = pst.MaxDataBloku / ibEnd;
@@ -90,8 +90,8 @@ namespace PstProhlizec.Pst {
                 int ibRadku = (poBloku == int.MaxValue ? rad.Value : rad.Value % poBloku) * ibEnd;
                 // Rows outside the data read are skipped quietly, so a damaged table returns fewer
                 // rows.
-                if (blok >= bloky2.Count || ibRadku + ibEnd > bloky2[blok].Length) continue;
-                byte[] data = bloky2[blok];
+                if (blok >= blokyRadku.Count || ibRadku + ibEnd > blokyRadku[blok].Length) continue;
+                byte[] data = blokyRadku[blok];
 
                 var r = new RadekTabulky(pst, h, podstrom);
                 r.IdRadku = rad.Key;

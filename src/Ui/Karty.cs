@@ -153,9 +153,8 @@ namespace PstProhlizec.Ui
         private static string NarozeninyText(DateTime d)
         {
             // Čas v UTC od poledne výš patří k následujícímu dni; rok mimo rozumný rozsah se nevypisuje.
-            DateTime utc = d.ToUniversalTime();
             // Example: 22:00 UTC on the 4th becomes the 5th; 08:00 UTC stays on the 4th.
-            DateTime den = utc.Hour >= 12 ? utc.Date.AddDays(1) : utc.Date;
+            DateTime den = Export.KontaktyExport.DenUlozeny(d);
             // A year outside 1602–4499 is treated as unknown, and only the day and month are
             // printed.
             return den.Year > 1601 && den.Year < 4500 ? den.ToString("d. M. yyyy") : den.ToString("d. M.");
